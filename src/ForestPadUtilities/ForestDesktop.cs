@@ -523,14 +523,12 @@ namespace ForestPadUtilities
 				this.document.DocumentElement.InsertBefore(DraggedXmlNode, searchNode);
 				
 				//insert the dragged node before the destination node
-				Tv.Nodes.Insert( DestinationNodePosition, (TreeNode) DraggedNode.Clone() );
+				TreeNode movedNode = (TreeNode) DraggedNode.Clone();
+				Tv.Nodes.Insert( DestinationNodePosition, movedNode );
 				//remove the old dragged node
 				Tv.Nodes.Remove( DraggedNode );
 
-				// This index is correct when dragging downward. When dragging upward, removing the
-				// original shifts the clone one place up, and this index then refers to the
-				// destination node.
-				Tv.Nodes[ DestinationNodePosition ].ExpandAll();
+				movedNode.ExpandAll();
 			}
 			catch( Exception e )
 			{
@@ -572,11 +570,12 @@ namespace ForestPadUtilities
 				searchNode.ParentNode.InsertBefore( DraggedXmlNode, searchNode );		
 				
 				//insert the dragged node before the destination node
-				DestinationNode.Parent.Nodes.Insert( DestinationNodePosition, (TreeNode) DraggedNode.Clone() );
+				TreeNode movedNode = (TreeNode) DraggedNode.Clone();
+				DestinationNode.Parent.Nodes.Insert( DestinationNodePosition, movedNode );
 				//remove the old dragged node
 				DraggedNode.Parent.Nodes.Remove( DraggedNode );
 
-				DestinationNode.Parent.Nodes[ DestinationNodePosition ].ExpandAll();
+				movedNode.ExpandAll();
 			}
 			catch( Exception e )
 			{
@@ -617,11 +616,12 @@ namespace ForestPadUtilities
 				searchNode.ParentNode.InsertBefore( DraggedXmlNode, searchNode );		
 				
 				//insert the dragged node before the destination node
-				DestinationNode.Parent.Nodes.Insert( DestinationNodePosition, (TreeNode) DraggedNode.Clone() );
+				TreeNode movedNode = (TreeNode) DraggedNode.Clone();
+				DestinationNode.Parent.Nodes.Insert( DestinationNodePosition, movedNode );
 				//remove the old dragged node
 				DraggedNode.Parent.Nodes.Remove( DraggedNode );
 
-				DestinationNode.Parent.Nodes[ DestinationNodePosition ].ExpandAll();
+				movedNode.ExpandAll();
 			}
 			catch( Exception e )
 			{
@@ -663,11 +663,12 @@ namespace ForestPadUtilities
 				searchNode.ParentNode.InsertBefore( DraggedXmlNode, searchNode );		
 				
 				//insert the dragged node before the destination node
-				DestinationNode.Parent.Nodes.Insert( DestinationNodePosition, (TreeNode) DraggedNode.Clone() );
+				TreeNode movedNode = (TreeNode) DraggedNode.Clone();
+				DestinationNode.Parent.Nodes.Insert( DestinationNodePosition, movedNode );
 				//remove the old dragged node
 				DraggedNode.Parent.Nodes.Remove( DraggedNode );
 
-				DestinationNode.Parent.Nodes[ DestinationNodePosition ].ExpandAll();
+				movedNode.ExpandAll();
 			}
 			catch( Exception e )
 			{
