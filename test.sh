@@ -5,6 +5,7 @@ set -eu
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 
+dotnet build examples/Outline
 dotnet build stubs/ForestPadService
 export FORESTPAD_SERVICE_DATA="$(mktemp -d)"
 log="$FORESTPAD_SERVICE_DATA.log"
