@@ -15,25 +15,25 @@ namespace ForestPadUtilities.ForestPadService
 		[SoapDocumentMethod( "http://tempuri.org/IsUser", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/" )]
 		public bool IsUser( string username, string password )
 		{
-			return (bool) this.Invoke( "IsUser", new object[] { username, password } )[0];
+			return (bool) this.Invoke( "IsUser", new object[] { username, password } )[ 0 ];
 		}
 
 		[SoapDocumentMethod( "http://tempuri.org/GetRemoteFileList", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/" )]
 		public DataSet GetRemoteFileList( string username, string password )
 		{
-			return (DataSet) this.Invoke( "GetRemoteFileList", new object[] { username, password } )[0];
+			return (DataSet) this.Invoke( "GetRemoteFileList", new object[] { username, password } )[ 0 ];
 		}
 
 		[SoapDocumentMethod( "http://tempuri.org/OpenFileFromServer", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/" )]
 		public string OpenFileFromServer( string filename, string username, string password )
 		{
-			return (string) this.Invoke( "OpenFileFromServer", new object[] { filename, username, password } )[0];
+			return (string) this.Invoke( "OpenFileFromServer", new object[] { filename, username, password } )[ 0 ];
 		}
 
 		[SoapDocumentMethod( "http://tempuri.org/SaveFileToServer", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/" )]
 		public bool SaveFileToServer( string filename, string contents, string username, string password )
 		{
-			return (bool) this.Invoke( "SaveFileToServer", new object[] { filename, contents, username, password } )[0];
+			return (bool) this.Invoke( "SaveFileToServer", new object[] { filename, contents, username, password } )[ 0 ];
 		}
 	}
 }
