@@ -41,9 +41,12 @@ namespace ForestPadUtilities
 
 			// The empty document comes from an embedded resource, so the resource name must match
 			// the assembly's default namespace plus the file name or Load gets a null stream.
-			document.Load(System.Reflection.Assembly
+			using (Stream template = System.Reflection.Assembly
 				.GetExecutingAssembly().GetManifestResourceStream
-				(@"ForestPadUtilities.Default.forestPad"));
+				(@"ForestPadUtilities.Default.forestPad"))
+			{
+				document.Load(template);
+			}
 
 			// SetAttributeNode replaces any guid, created or updated attribute the template
 			// already carries, so each new document gets its own values.
@@ -280,13 +283,12 @@ namespace ForestPadUtilities
 									AppendChild(branchNode);
 								CurrentTreeView.SelectedNode.Parent.Parent.Nodes.Add(tn);
 								break;
-							// In this case the new node is attached nowhere, yet the selection
-							// still moves to it and true is returned.
+							// In this case nothing is added and false is returned.
 							case ForestType.Forest:
 								// should never hit this condition since the method
 								// assumes a user can only select leaf, branch, tree nodes
 								// to add new nodes to
-								break;
+								return hasNodeBeenAdded;
 						}
 						
 						// add new node to TreeView
@@ -344,17 +346,17 @@ namespace ForestPadUtilities
 								CurrentTreeView.SelectedNode.Parent.Nodes.Add(tn);
 								break;
 							// A leaf needs a branch; with a forest or tree selected nothing is
-							// added to either hierarchy, though the method still reports success.
+							// added to either hierarchy, and false is returned.
 							case ForestType.Forest:
 								// should never hit this condition since the method
 								// assumes a user can only select leaf, branch, tree nodes
 								// to add new nodes to
-								break;
+								return hasNodeBeenAdded;
 							case ForestType.Tree:
 								// should never hit this condition since the method
 								// assumes a user can only select leaf, branch, tree nodes
 								// to add new nodes to
-								break;
+								return hasNodeBeenAdded;
 						}
 						
 						// add new node to TreeView
@@ -524,9 +526,9 @@ namespace ForestPadUtilities
 					Tv.SelectedNode.Remove();
 					break;
 				case ForestType.Tree:
-					// Removing inside the enumeration works here only because at most one node
-					// matches the pointer; the TreeView node is removed at the same time so both
-					// hierarchies stay in step.
+					// The TreeView node is removed at the same time so both hierarchies stay in
+					// step. Each case returns at its match: the removal moves Tv.SelectedNode,
+					// which the loops would otherwise go on comparing.
 					foreach (XmlNode xn in document.DocumentElement.ChildNodes)
 					{
 						foreach (XmlNode xn2 in xn.ChildNodes)
@@ -536,6 +538,7 @@ namespace ForestPadUtilities
 							{
 								xn2.ParentNode.RemoveChild(xn2);
 								Tv.SelectedNode.Remove();
+								return;
 							}
 						}
 					}
@@ -552,6 +555,7 @@ namespace ForestPadUtilities
 								{
 									xn3.ParentNode.RemoveChild(xn3);
 									Tv.SelectedNode.Remove();
+									return;
 								}
 							}
 						}
@@ -571,6 +575,7 @@ namespace ForestPadUtilities
 									{
 										xn4.ParentNode.RemoveChild(xn4);
 										Tv.SelectedNode.Remove();
+										return;
 									}
 								}
 							}

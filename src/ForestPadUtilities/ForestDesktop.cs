@@ -39,7 +39,10 @@ namespace ForestPadUtilities
 
 			// The resource name must match the assembly's default namespace plus the file name, or
 			// GetManifestResourceStream returns null and Load throws.
-			this.document.Load( Assembly.GetExecutingAssembly().GetManifestResourceStream("ForestPadUtilities.Default.forestPad") );
+			using( Stream template = Assembly.GetExecutingAssembly().GetManifestResourceStream("ForestPadUtilities.Default.forestPad") )
+			{
+				this.document.Load( template );
+			}
 
 			XmlAttribute guid = document.CreateAttribute( "guid" );
 			guid.Value = System.Guid.NewGuid().ToString();
@@ -244,9 +247,8 @@ namespace ForestPadUtilities
 						newTreeNode.SelectedImageIndex = 5;
 						setTreeViewTag( newTreeNode, branchElement, ForestType.Branch );						
 
-						// A selected forest matches no case here. The new branch is then attached
-						// to neither hierarchy, yet the result is still true and the view
-						// selection is set to a node that has not been added.
+						// A selected forest has no place for a branch, so nothing is added and the
+						// result stays false.
 						switch( ((ForestTreeNode) CurrentTreeView.SelectedNode.Tag).NodeType )
 						{
 							case ForestType.Tree:
@@ -261,6 +263,8 @@ namespace ForestPadUtilities
 								currentNode.ParentNode.ParentNode.AppendChild( branchElement );
 								CurrentTreeView.SelectedNode.Parent.Parent.Nodes.Add( newTreeNode );
 								break;
+							default:
+								return result;
 						}
 
 						CurrentTreeView.SelectedNode = newTreeNode;
@@ -304,7 +308,7 @@ namespace ForestPadUtilities
 						setTreeViewTag( newTreeNode, leafElement, ForestType.Leaf );
 
 						// Only a branch or a leaf selection attaches the new leaf. Other
-						// selections leave it unattached in the same way.
+						// selections add nothing, in the same way.
 						switch( ((ForestTreeNode) CurrentTreeView.SelectedNode.Tag).NodeType )
 						{
 							case ForestType.Branch:
@@ -315,6 +319,8 @@ namespace ForestPadUtilities
 								currentNode.ParentNode.AppendChild( leafElement );
 								CurrentTreeView.SelectedNode.Parent.Nodes.Add( newTreeNode );
 								break;
+							default:
+								return result;
 						}
 
 						CurrentTreeView.SelectedNode = newTreeNode;
@@ -362,12 +368,12 @@ namespace ForestPadUtilities
 					
 					//filename and directory which to put to the back directory
 					int lastslash = FullPath.LastIndexOf( "\\" );
-					// This assumes FullPath contains ".forestPad" after its last backslash.
-					// Otherwise the length is zero or negative and Substring throws, so no backup
-					// is made and the save is skipped. For "C:\n\a.forestPad", lastslash is 4, the
-					// extension starts at 6, the length is 2, and the result is "\a", keeping the
-					// slash.
-					int extensionlength = FullPath.IndexOf( ".forestPad" ) - lastslash;
+					// The last ".forestPad", in any case, is taken as the extension, so a folder named
+					// like an outline does not count. With none after the last backslash the length is
+					// zero or negative and Substring throws, so no backup is made and the save is
+					// skipped. For "C:\n\a.forestPad", lastslash is 4, the extension starts at 6, the
+					// length is 2, and the result is "\a", keeping the slash.
+					int extensionlength = FullPath.LastIndexOf( ".forestPad", StringComparison.OrdinalIgnoreCase ) - lastslash;
 					string filenameToBackup = FullPath.Substring( lastslash, extensionlength ); 
 
 					// File.Copy throws if FullPath does not exist yet, and the catch below then
@@ -696,15 +702,15 @@ namespace ForestPadUtilities
 					//depth 2
 					foreach( XmlNode xn in this.document.DocumentElement.ChildNodes )
 					{
-						// The match removes the node from the very collection being enumerated,
-						// which can make the enumerator throw. No catch is present, so the
-						// exception reaches the caller.
+						// Each case returns at its match: the removal moves Tv.SelectedNode,
+						// which the loops would otherwise go on comparing.
 						foreach( XmlNode notUsedNode in xn.ChildNodes )
 						{
 							if( ((ForestTreeNode)Tv.SelectedNode.Tag).NodePointer == notUsedNode )
 							{
 								notUsedNode.ParentNode.RemoveChild( notUsedNode );
 								Tv.SelectedNode.Remove();
+								return;
 							}
 						}
 					}
@@ -722,6 +728,7 @@ namespace ForestPadUtilities
 								{
 									xn3.ParentNode.RemoveChild( xn3 );
 									Tv.SelectedNode.Remove();
+									return;
 								}
 							}
 						}
@@ -742,6 +749,7 @@ namespace ForestPadUtilities
 									{
 										xn4.ParentNode.RemoveChild( xn4 );
 										Tv.SelectedNode.Remove();
+										return;
 									}
 								}
 							}

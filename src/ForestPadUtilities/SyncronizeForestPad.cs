@@ -113,7 +113,7 @@ namespace ForestPadUtilities
 							// Each LF becomes CRLF in the saved file.
 							forestXml			= forestXml.Replace("\n", "\r\n");
 							// save file to disk
-							StreamWriter forestfile		=	new StreamWriter(this.localDataDirectory + remoteRow["Filename"].ToString(), false, Encoding.ASCII);
+							StreamWriter forestfile		=	new StreamWriter(this.localDataDirectory + remoteRow["Filename"].ToString(), false, Encoding.UTF8);
 							forestfile.Write(forestXml);
 							forestfile.Flush();
 							forestfile.Close();
@@ -232,7 +232,7 @@ namespace ForestPadUtilities
 					string forestXml	= fps.OpenFileFromServer(remoteRow["Filename"].ToString(), this.username, this.password);
 					forestXml			= forestXml.Replace("\n", "\r\n");
 					// save file to disk
-					StreamWriter forestfile		=	new StreamWriter(this.localDataDirectory + remoteRow["Filename"].ToString(), false, Encoding.ASCII);
+					StreamWriter forestfile		=	new StreamWriter(this.localDataDirectory + remoteRow["Filename"].ToString(), false, Encoding.UTF8);
 					forestfile.Write(forestXml);
 					this.addToLog("get: " + remoteRow["Filename"].ToString());
 					forestfile.Flush();

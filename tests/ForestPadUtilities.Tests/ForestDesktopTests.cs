@@ -4,6 +4,7 @@ namespace ForestPadUtilities.Tests
 	using System.Collections;
 	using System.IO;
 	using System.Linq;
+	using System.Threading;
 	using System.Windows.Forms;
 	using System.Xml;
 	using Xunit;
@@ -233,6 +234,21 @@ namespace ForestPadUtilities.Tests
 			ForestDesktop reopened = new ForestDesktop( path );
 			Assert.True( reopened.LoadForestFromFile() );
 			Assert.Equal( 2, reopened.GetForestCount() );
+
+			// so does a lowercase extension in a folder named like an outline; on a thread of its
+			// own, since a failed save waits on a message box
+			Directory.CreateDirectory( dir + "old.forestPad" );
+			string otherPath = dir + "old.forestPad\\other.forestpad";
+			opened.SaveToNewFile( otherPath );
+			opened.AddNode( ForestType.Forest, openedTv );
+			Thread save = new Thread( () => opened.SaveToExistingFile( otherPath, true, dir ) );
+			save.IsBackground = true;
+			save.Start();
+			Assert.True( save.Join( 10000 ) );
+			Assert.Equal( 2, Directory.GetFiles( dir + "backup" ).Length );
+			ForestDesktop other = new ForestDesktop( otherPath );
+			Assert.True( other.LoadForestFromFile() );
+			Assert.Equal( 3, other.GetForestCount() );
 
 			Assert.False( new ForestDesktop( dir + "missing.forestPad" ).LoadForestFromFile() );
 		}

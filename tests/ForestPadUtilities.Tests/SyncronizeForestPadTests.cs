@@ -21,6 +21,7 @@ namespace ForestPadUtilities.Tests
 			ForestDesktop fd = new ForestDesktop();
 			fd.Document.DocumentElement.SetAttribute( "guid", guid );
 			fd.Document.DocumentElement.SetAttribute( "updated", updated.ToString() );
+			fd.Document.DocumentElement.SetAttribute( "name", "Grüße" );
 			fd.SaveToNewFile( path );
 		}
 
@@ -65,6 +66,9 @@ namespace ForestPadUtilities.Tests
 			Assert.Equal( "remote" + id, attribute( local + id + "remote.forestPad", "guid" ) );
 			Assert.Equal( "local" + id, attribute( Path.Combine( serverDirectory, id + "local.forestPad" ), "guid" ) );
 			Assert.Equal( newer.ToString(), attribute( local + id + "serverNewer.forestPad", "updated" ) );
+			// received files keep their non-ASCII text
+			Assert.Equal( "Grüße", attribute( local + id + "remote.forestPad", "name" ) );
+			Assert.Equal( "Grüße", attribute( local + id + "serverNewer.forestPad", "name" ) );
 			Assert.Equal( newer.ToString(), attribute( Path.Combine( serverDirectory, id + "localNewer.forestPad" ), "updated" ) );
 		}
 
