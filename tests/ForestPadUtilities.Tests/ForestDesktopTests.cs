@@ -1,3 +1,6 @@
+// WinForms under Mono is not safe to use from several threads at once, so test classes run one at a time
+[assembly: Xunit.CollectionBehavior( DisableTestParallelization = true )]
+
 namespace ForestPadUtilities.Tests
 {
 	using System;
