@@ -704,11 +704,11 @@ namespace ForestPadUtilities
 					{
 						// Each case returns at its match: the removal moves Tv.SelectedNode,
 						// which the loops would otherwise go on comparing.
-						foreach( XmlNode notUsedNode in xn.ChildNodes )
+						foreach( XmlNode xn2 in xn.ChildNodes )
 						{
-							if( ((ForestTreeNode)Tv.SelectedNode.Tag).NodePointer == notUsedNode )
+							if( ((ForestTreeNode)Tv.SelectedNode.Tag).NodePointer == xn2 )
 							{
-								notUsedNode.ParentNode.RemoveChild( notUsedNode );
+								xn2.ParentNode.RemoveChild( xn2 );
 								Tv.SelectedNode.Remove();
 								return;
 							}
