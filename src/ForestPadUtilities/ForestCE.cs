@@ -642,7 +642,7 @@ namespace ForestPadUtilities
 			foreach (XmlNode xn2 in xn.ChildNodes)
 			{
 				// first find the data node
-				if (xn2.Name.ToString() == "data" )
+				if (xn2.Name == "data" )
 				{
 					// then find the cdata node
 					foreach (XmlCDataSection cds in xn2.ChildNodes)

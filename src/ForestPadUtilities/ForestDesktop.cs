@@ -445,7 +445,7 @@ namespace ForestPadUtilities
 			string nameToSave = "";
 			// Character 13 is the carriage return. Only the text before the first one is kept as
 			// the name, so a multi-line entry keeps just its first line.
-			int loc = Tb.Text.IndexOf( Convert.ToChar( (int) 13 ) );
+			int loc = Tb.Text.IndexOf( Convert.ToChar( 13 ) );
 			if( loc != -1 )
 			{
 				nameToSave = Tb.Text.Substring( 0, loc );

@@ -67,7 +67,7 @@ namespace ForestPadUtilities
 			foreach( MostRecentObject mro in this.mostRecentList )
 			{
 				//skip the given object
-				if( !(mro).Equals( MroToRemove ) )
+				if( !mro.Equals( MroToRemove ) )
 				{
 					// Equals here is reference equality unless MostRecentObject overrides it, so
 					// the caller must pass an object taken from this list.

@@ -371,7 +371,7 @@ namespace ForestPadUtilities
 		{
 			// At 100 the bar restarts, so 100 becomes 1; a Maximum below 100 would make the
 			// increment throw.
-			if ((this.progressBar.Value)		>=	100)
+			if (this.progressBar.Value		>=	100)
 			{
 				this.progressBar.Value		=	0;
 			}
