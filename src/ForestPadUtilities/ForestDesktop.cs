@@ -507,7 +507,6 @@ namespace ForestPadUtilities
 		public void MoveForestNode( TreeNode DestinationNode, TreeNode DraggedNode, TreeView Tv )
 		{
 			//treenode positions
-			int DraggedNodePosition = Tv.Nodes.IndexOf( DraggedNode );
 			int DestinationNodePosition = Tv.Nodes.IndexOf( DestinationNode );
 
 			//xml positions
@@ -556,14 +555,11 @@ namespace ForestPadUtilities
 			}
 
 			//treenode positions
-			int DraggedNodePosition = DraggedNode.Parent.Nodes.IndexOf( DraggedNode );
 			int DestinationNodePosition = DestinationNode.Parent.Nodes.IndexOf( DestinationNode );
 
 			//xml positions
 			XmlNode DraggedXmlNode =
 				((ForestTreeNode)DraggedNode.Parent.Nodes[ DraggedNode.Parent.Nodes.IndexOf( DraggedNode ) ].Tag).NodePointer;
-			XmlNode DestinationXmlNode = 
-				((ForestTreeNode)DestinationNode.Parent.Nodes[ DestinationNode.Parent.Nodes.IndexOf( DestinationNode ) ].Tag).NodePointer;
 			
 			try
 			{
@@ -602,14 +598,11 @@ namespace ForestPadUtilities
 			}
 
 			//treenode positions
-			int DraggedNodePosition = DraggedNode.Parent.Nodes.IndexOf( DraggedNode );
 			int DestinationNodePosition = DestinationNode.Parent.Nodes.IndexOf( DestinationNode );
 
 			//xml positions
 			XmlNode DraggedXmlNode =
 				((ForestTreeNode)DraggedNode.Parent.Nodes[ DraggedNode.Parent.Nodes.IndexOf( DraggedNode ) ].Tag).NodePointer;
-			XmlNode DestinationXmlNode = 
-				((ForestTreeNode)DestinationNode.Parent.Nodes[ DestinationNode.Parent.Nodes.IndexOf( DestinationNode ) ].Tag).NodePointer;
 			
 			try
 			{
@@ -649,14 +642,11 @@ namespace ForestPadUtilities
 			}
 
 			//treenode positions
-			int DraggedNodePosition = DraggedNode.Parent.Nodes.IndexOf( DraggedNode );
 			int DestinationNodePosition = DestinationNode.Parent.Nodes.IndexOf( DestinationNode );
 
 			//xml positions
 			XmlNode DraggedXmlNode =
 				((ForestTreeNode)DraggedNode.Parent.Nodes[ DraggedNode.Parent.Nodes.IndexOf( DraggedNode ) ].Tag).NodePointer;
-			XmlNode DestinationXmlNode = 
-				((ForestTreeNode)DestinationNode.Parent.Nodes[ DestinationNode.Parent.Nodes.IndexOf( DestinationNode ) ].Tag).NodePointer;
 			
 			try
 			{
